@@ -8,6 +8,7 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using GTA.UI;
+using Screen = GTA.UI.Screen;
 using System.Windows.Forms;
 
 namespace Rally
