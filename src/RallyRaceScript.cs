@@ -258,7 +258,7 @@ namespace Rally
             // entering.
             if (IsPlayerInVehicle(out _))
             {
-                SetRegistrationBlips();
+                RefreshBlipsForCurrentState();
             }
             else
             {
