@@ -66,12 +66,11 @@ namespace GTA
         public float Speed { get; set; }
         public bool IsHandbrakeForcedOn { get; set; }
         public string DisplayName { get; internal set; }
-        public Model Model { get; internal set; }
+        public Model Model { get; }
     }
 
     public struct Model
     {
-        public Model(int hash) { Hash = hash; }
         public int Hash { get; }
     }
 
@@ -97,10 +96,9 @@ namespace GTA
     /// <summary>A marker drawn in one frame.</summary>
     public sealed class Marker
     {
-        internal Marker(Vector3 position, Vector3 scale) { Position = position; Scale = scale; }
+        internal Marker(Vector3 position) { Position = position; }
 
         public Vector3 Position { get; }
-        public Vector3 Scale { get; }
     }
 
     public static class World
@@ -120,7 +118,7 @@ namespace GTA
 
         public static void DrawMarker(MarkerType type, Vector3 pos, Vector3 dir, Vector3 rot, Vector3 scale, Color color, bool bobUpAndDown)
         {
-            Host.Markers.Add(new Marker(pos, scale));
+            Host.Markers.Add(new Marker(pos));
         }
     }
 }

@@ -34,9 +34,9 @@ namespace GTA
             return Game.Player.Character;
         }
 
-        public static Vehicle AddVehicle(string displayName, Vector3 position, int modelHash = 0)
+        public static Vehicle AddVehicle(string displayName, Vector3 position)
         {
-            var vehicle = new Vehicle { DisplayName = displayName, Model = new Model(modelHash), Position = position };
+            var vehicle = new Vehicle { DisplayName = displayName, Position = position };
             World.Entities.Add(vehicle);
             return vehicle;
         }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -61,7 +62,7 @@ namespace Rally.Tests
             Start();
             Car.Position = Reg1;
             Press(Keys.Return);
-            var numbers = new System.Collections.Generic.List<string>();
+            var numbers = new List<string>();
             while (!Host.Sounds.Contains("GO"))
             {
                 Assert.True(Car.IsHandbrakeForcedOn);
