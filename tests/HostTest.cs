@@ -87,6 +87,18 @@ namespace Rally.Tests
             TickFor(5.05);
         }
 
+        /// <summary>Drives onto each checkpoint blip in turn, a frame each, and returns how many were taken.</summary>
+        protected int FollowCheckpoints()
+        {
+            int taken = 0;
+            for (; RaceBlip.Name == "Rally Checkpoint"; taken++)
+            {
+                Car.Position = RaceBlip.Position;
+                Tick();
+            }
+            return taken;
+        }
+
         protected static Blip RaceBlip { get { return Host.Blips.Single(); } }
 
         protected static string[] BlipNames { get { return Host.Blips.Select(b => b.Name).OrderBy(n => n).ToArray(); } }

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using GTA;
 using GTA.Math;
-using GTA.Native;
 using Xunit;
 
 namespace Rally.Tests
@@ -129,11 +128,7 @@ namespace Rally.Tests
             string older = Record("MOUNTAIN RALLY 1", "10:00.00", 600000.0, "BANSHEE");
             Start(older);
             StartRace(Reg1);
-            while (RaceBlip.Name == "Rally Checkpoint")
-            {
-                Car.Position = RaceBlip.Position;
-                Tick();
-            }
+            FollowCheckpoints();
             Car.Position = RaceBlip.Position;
             Tick();
 

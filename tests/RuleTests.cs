@@ -62,18 +62,15 @@ namespace Rally.Tests
             Assert.Equal(323.4222f, Car.Heading, 3);
 
             AssertAt(LastCheckpoint, RaceBlip.Position);
-            Car.Position = new Vector3(1614.519f, 971.3905f, 95.3758f);
+            var secondCheckpoint = new Vector3(1614.519f, 971.3905f, 95.3758f);
+            Car.Position = secondCheckpoint;
             Tick();
             AssertAt(LastCheckpoint, RaceBlip.Position);
 
-            int checkpoints = 0;
-            for (; RaceBlip.Name == "Rally Checkpoint"; checkpoints++)
-            {
-                Car.Position = RaceBlip.Position;
-                Tick();
-                if (checkpoints == 0) AssertAt(new Vector3(1614.519f, 971.3905f, 95.3758f), RaceBlip.Position);
-            }
-            Assert.Equal(29, checkpoints);
+            Car.Position = LastCheckpoint;
+            Tick();
+            AssertAt(secondCheckpoint, RaceBlip.Position);
+            Assert.Equal(28, FollowCheckpoints());
             AssertAt(Stage1Start, RaceBlip.Position);
         }
 
