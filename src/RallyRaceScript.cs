@@ -448,6 +448,9 @@ namespace Rally
                     RemoveAllBlips();
                     if (_phase != RallyPhase.Idle)
                     {
+                        // The handbrake forced during a countdown is released on the vehicle just left.
+                        Vehicle lastVeh = Game.Player.Character?.LastVehicle;
+                        if (_phase == RallyPhase.Countdown && lastVeh != null && lastVeh.Exists()) lastVeh.IsHandbrakeForcedOn = false;
                         _raceTimer.Reset();
                         _startTimer.Reset();
                         _retireHoldTimer.Reset();

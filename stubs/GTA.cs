@@ -50,6 +50,8 @@ namespace GTA
         internal Vehicle Seat;
 
         public Vehicle CurrentVehicle { get { return Seat; } }
+        /// <summary>The vehicle this ped last sat in, kept after it gets out.</summary>
+        public Vehicle LastVehicle { get; internal set; }
         public bool IsPlayer { get { return Game.Player.Character == this; } }
         public bool IsInVehicle() { return Seat != null && Seat.Exists(); }
 

@@ -48,7 +48,7 @@ namespace GTA
             return ped;
         }
 
-        public static void Enter(Ped ped, Vehicle vehicle) { ped.Seat = vehicle; }
+        public static void Enter(Ped ped, Vehicle vehicle) { ped.Seat = ped.LastVehicle = vehicle; }
 
         /// <summary>The ped gets out where the vehicle stands.</summary>
         public static void Leave(Ped ped)

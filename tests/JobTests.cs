@@ -177,7 +177,7 @@ namespace Rally.Tests
         }
 
         [Fact]
-        public void J7_LeavingVehicle_DropsRaceAndBlipsComeBack()
+        public void J7_LeavingVehicle_DropsRaceOrCountdownAndBlipsComeBack()
         {
             Start();
             StartRace(Reg1);
@@ -191,6 +191,15 @@ namespace Rally.Tests
             Assert.Equal(RegistrationBlips, BlipNames);
             Assert.Equal(2, Host.Markers.Count);
             Assert.Empty(File.ReadAllLines(RecordsFile));
+
+            // Left during the countdown, the car is not kept on its forced handbrake.
+            Car.Position = Reg1;
+            Press(Keys.Return);
+            Host.Leave(Player);
+            Tick();
+            Host.Enter(Player, Car);
+            Tick();
+            Assert.False(Car.IsHandbrakeForcedOn);
         }
 
         [Fact]
