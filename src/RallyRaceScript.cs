@@ -223,14 +223,14 @@ namespace Rally
 
             // Spawn slightly above the ground
             Vector3 returnPos = regPos + new Vector3(0f, 0f, 0.9f);
-            string cachedVeh = "Unknown";
+            string vehKey = "Unknown";
 
             // With the player in a vehicle, the vehicle is moved with them inside; on foot only
             // the ped moves.
             if (player.IsInVehicle() && player.CurrentVehicle != null && player.CurrentVehicle.Exists())
             {
                 Vehicle veh = player.CurrentVehicle;
-                cachedVeh = GetVehicleRecordKey(veh);
+                vehKey = GetVehicleRecordKey(veh);
                 // This clears the handbrake that may still be forced from a countdown.
                 veh.IsHandbrakeForcedOn = false;
                 veh.Position = returnPos;
@@ -252,7 +252,7 @@ namespace Rally
 
             // Refreshing for the vehicle being driven keeps the panel at the return point up to
             // date.
-            RefreshRecordCache(_activeEvent, cachedVeh);
+            RefreshRecordCache(_activeEvent, vehKey);
 
             // Blips are shown only while in a vehicle, matching how OnTick handles leaving and
             // entering.
