@@ -796,7 +796,7 @@ namespace Rally
                     foreach (string line in lines)
                     {
                         if (string.IsNullOrWhiteSpace(line)) continue;
-                        if (TryParseRecordLine(line, out string dir, out double totalMs, out string tFmt, out string veh))
+                        if (TryParseRecordLine(line, out string dir, out double totalMs, out _, out string veh))
                         {
                             if (!MatchesEventDirection(eventType, dir)) continue;
 
